@@ -16,6 +16,7 @@ namespace DoNotArchiveChecker
         {
             //Required Parameters - Exchange Server Name (only one at a time)
             g_ExchangeServer = "EXCH1";
+            if (!CheckCommandLineValues(args)) return;
           //Initial LDAP connection, locate the Configuration naming context, so we can query for all servers        
             string DefaultNamingContext = "";
             SearchResultCollection ArrayResults;
@@ -81,7 +82,7 @@ namespace DoNotArchiveChecker
 	        entry = new DirectoryEntry("LDAP://" + DefaultNamingContext);
           DirectorySearcher search2 = new DirectorySearcher(entry);
           search2.SearchScope = SearchScope.Subtree; search2.PageSize = 100;
-          search2.Filter = "(&(&(&(& (mailnickname=*)(!msExchHideFromAddressLists=TRUE)(|(&(objectCategory=person)(objectClass=user)(msExchHomeServerName=" + EscapeLdapFilter(g_legacyExchangeDN) +  ")) )))))";
+          search2.Filter = "(&(&(&(&(mailnickname=*)(!(msExchHideFromAddressLists=TRUE))(|(&(objectCategory=person)(objectClass=user)(msExchHomeServerName=" + EscapeLdapFilter(g_legacyExchangeDN) +  ")))))))";
           searcher = search2;
 	        searcher.PropertiesToLoad.Add("mailnickname");
 	        //Grab all users on this Exchange server
