@@ -46,7 +46,7 @@ namespace DoNotArchiveChecker
 	        if (result != null)
 	        {
             //LOOP through result to find the LegacyDN of the Exchange server
-            if (debugmode) doutput("  Found -> " + result.GetDirectoryEntry().Path.ToString());
+            if (debugmode) doutput("  Found -> " + result.GetDirectoryEntry().Path);
 
               ResultPropertyCollection Properties = result.Properties;
 
@@ -156,7 +156,7 @@ namespace DoNotArchiveChecker
 
               foreach (RDOMail tempitem in f.HiddenItems)
               {
-                  if (tempitem.MessageClass.ToString().Length >= 26 && tempitem.MessageClass.ToUpper().Substring(0, 26) == "IPM.ENTERPRISEVAULT.FILTER")
+                  if (tempitem.MessageClass.Length >= 26 && tempitem.MessageClass.ToUpper().Substring(0, 26) == "IPM.ENTERPRISEVAULT.FILTER")
                   {
                       RDOMail item;
                       item = tempitem;
@@ -213,11 +213,11 @@ namespace DoNotArchiveChecker
             }
 
             //Process debug switch
-            iMode = Int32.Parse(args[0].ToString());
+            iMode = Int32.Parse(args[0]);
             if (iMode > 0) debugmode = true;
 
             //Process Exchange server name
-            g_ExchangeServer = args[1].ToString();
+            g_ExchangeServer = args[1];
             
 
             return true;
