@@ -80,10 +80,9 @@ namespace DoNotArchiveChecker
 	        searcher = null;
 
 	        entry = new DirectoryEntry("LDAP://" + DefaultNamingContext);
-          DirectorySearcher search2 = new DirectorySearcher(entry);
-          search2.SearchScope = SearchScope.Subtree; search2.PageSize = 100;
-          search2.Filter = "(&(&(&(&(mailnickname=*)(!(msExchHideFromAddressLists=TRUE))(|(&(objectCategory=person)(objectClass=user)(msExchHomeServerName=" + EscapeLdapFilter(g_legacyExchangeDN) +  ")))))))";
-          searcher = search2;
+          searcher = new DirectorySearcher(entry);
+          searcher.SearchScope = SearchScope.Subtree; searcher.PageSize = 100;
+          searcher.Filter = "(&(&(&(&(mailnickname=*)(!(msExchHideFromAddressLists=TRUE))(|(&(objectCategory=person)(objectClass=user)(msExchHomeServerName=" + EscapeLdapFilter(g_legacyExchangeDN) +  ")))))))";
 	        searcher.PropertiesToLoad.Add("mailnickname");
 	        //Grab all users on this Exchange server
 	        ArrayResults = searcher.FindAll();
@@ -154,12 +153,10 @@ namespace DoNotArchiveChecker
 
               System.Console.WriteLine(depthpad + " " + f.Name);
 
-              foreach (RDOMail tempitem in f.HiddenItems)
+              foreach (RDOMail item in f.HiddenItems)
               {
-                  if (tempitem.MessageClass.Length >= 26 && tempitem.MessageClass.ToUpper().Substring(0, 26) == "IPM.ENTERPRISEVAULT.FILTER")
+                  if (item.MessageClass.Length >= 26 && item.MessageClass.ToUpper().Substring(0, 26) == "IPM.ENTERPRISEVAULT.FILTER")
                   {
-                      RDOMail item;
-                      item = tempitem;
 
                   
                       MAPIUtils util = new MAPIUtils();
@@ -173,7 +170,6 @@ namespace DoNotArchiveChecker
 
                           int id = p[i];
                           object a = smail.get_Fields(id);
-                          MAPITags tag = (MAPITags)p[i];
                         
 
                           if ((id & 0x80000000L) == 0x80000000L)
