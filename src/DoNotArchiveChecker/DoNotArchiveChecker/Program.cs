@@ -50,15 +50,15 @@ namespace DoNotArchiveChecker
 
               ResultPropertyCollection Properties = result.Properties;
 
-                   foreach (String Item1 in Properties.PropertyNames)
+                   foreach (String PropertyName in Properties.PropertyNames)
                    {
-                       foreach (Object Item2 in Properties[Item1])
+                       foreach (Object PropertyValue in Properties[PropertyName])
                        {
-                           if (debugmode) doutput("     " + Item1 + " : " + Item2.ToString());
+                           if (debugmode) doutput("     " + PropertyName + " : " + PropertyValue.ToString());
 
-                           if (Item1 == "legacyexchangedn")
+                           if (PropertyName == "legacyexchangedn")
                            {
-                               g_legacyExchangeDN = Item2.ToString();
+                               g_legacyExchangeDN = PropertyValue.ToString();
                            }
 
                        }
@@ -93,17 +93,17 @@ namespace DoNotArchiveChecker
           //Process the Mailboxes one by ones
           if (result != null)
           {
-              foreach (SearchResult IArrayResult in ArrayResults)
+              foreach (SearchResult UserResult in ArrayResults)
            {
-               foreach (string Item1 in IArrayResult.Properties.PropertyNames)
+               foreach (string PropertyName in UserResult.Properties.PropertyNames)
                {
-                   foreach (Object Item2 in IArrayResult.Properties[Item1])
+                   foreach (Object PropertyValue in UserResult.Properties[PropertyName])
                    {
-                       if (Item1 == "mailnickname")
+                       if (PropertyName == "mailnickname")
                        {
                     
-                           if (debugmode) doutput("  >> Processing << " + Item2);
-                           ProcessMbx(g_ExchangeServer, Item2.ToString());
+                           if (debugmode) doutput("  >> Processing << " + PropertyValue);
+                           ProcessMbx(g_ExchangeServer, PropertyValue.ToString());
                            if (debugmode) Console.ReadLine();
                        }
                    }
@@ -169,7 +169,7 @@ namespace DoNotArchiveChecker
                       {
 
                           int id = p[i];
-                          object a = smail.get_Fields(id);
+                          object fieldValue = smail.get_Fields(id);
                         
 
                           if ((id & 0x80000000L) == 0x80000000L)
@@ -177,7 +177,7 @@ namespace DoNotArchiveChecker
                               object nameID = util.GetNamesFromIDs(smail, id).ID;
                               if (nameID.ToString() == "Filter ID")
                               {
-                                  if (a.ToString() == "2")
+                                  if (fieldValue.ToString() == "2")
                                   {
                                       System.Console.WriteLine(depthpad + " - Do Not Archive is set on above folder");
                                   }
