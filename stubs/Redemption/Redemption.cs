@@ -10,8 +10,6 @@ namespace Redemption
 {
     public enum rdoDefaultFolders { olFolderInbox = 6 }
 
-    public enum MAPITags { PR_MESSAGE_CLASS = 0x001A001F }
-
     public class RDOSession
     {
         RDOFolder mailbox;
@@ -41,6 +39,7 @@ namespace Redemption
 
     public class RDOMail
     {
+        const int PR_MESSAGE_CLASS = 0x001A001F;
         // Named properties get tags 0x8000+n in the high word, n per distinct name, as the store assigns them.
         internal static readonly List<string> names = new List<string>();
         internal readonly Dictionary<int, string> fields = new Dictionary<int, string>();
@@ -51,7 +50,7 @@ namespace Redemption
             {
                 int equals = line.IndexOf('=');
                 string name = line.Substring(0, equals);
-                fields[name == "MessageClass" ? (int)MAPITags.PR_MESSAGE_CLASS : Tag(name)] = line.Substring(equals + 1);
+                fields[name == "MessageClass" ? PR_MESSAGE_CLASS : Tag(name)] = line.Substring(equals + 1);
             }
         }
 
@@ -61,7 +60,7 @@ namespace Redemption
             return (0x8000 + names.IndexOf(name)) << 16 | 0x001F;
         }
 
-        public string MessageClass => fields[(int)MAPITags.PR_MESSAGE_CLASS];
+        public string MessageClass => fields[PR_MESSAGE_CLASS];
     }
 
     public class PropList
